@@ -1,0 +1,9 @@
+namespace ChatClient
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class EmptyChatClient
+    {
+    }
+}
