@@ -47,24 +47,24 @@ namespace ChatClient
             if(hostAddress.Length == 0) 
                 return false;
             var endpoint = new IPEndPoint(hostAddress[0], port);
-            this.session = new AsyncTcpSession(endpoint);
+            this.session = new AsyncTcpSession();
             session.Connected += OnConnected;
             session.Closed += OnClosed;
             session.DataReceived += OnDataReceived;
             session.Error += OnError;
-            session.Connect();
+            session.Connect(endpoint);
             return true;
         }
 
         public void ConnectHost(string host, int port)
         {
             var endpoint = new DnsEndPoint(host, port);
-            this.session = new AsyncTcpSession(endpoint);
+            this.session = new AsyncTcpSession();
             session.Connected += OnConnected;
             session.Closed += OnClosed;
             session.DataReceived += OnDataReceived;
             session.Error += OnError;
-            session.Connect();
+            session.Connect(endpoint);
         }
 
         public void Close()
