@@ -47,7 +47,7 @@ namespace ChatClient
             if(hostAddress.Length == 0) 
                 return false;
             var endpoint = new IPEndPoint(hostAddress[0], port);
-            this.session = new AsyncTcpSession();
+            this.session = new ConnectingTcpSession();
             session.Connected += OnConnected;
             session.Closed += OnClosed;
             session.DataReceived += OnDataReceived;
@@ -59,7 +59,7 @@ namespace ChatClient
         public void ConnectHost(string host, int port)
         {
             var endpoint = new DnsEndPoint(host, port);
-            this.session = new AsyncTcpSession();
+            this.session = new ConnectingTcpSession();
             session.Connected += OnConnected;
             session.Closed += OnClosed;
             session.DataReceived += OnDataReceived;
