@@ -4,10 +4,7 @@ using SuperSocket.ClientEngine;
 
 namespace ChatClient
 {
-    /// <summary>
-    /// An AsyncTcpSession that reports every connect. SuperSocket.ClientEngine 0.9.0 drops a
-    /// connect that completes at once, as one on loopback can: neither Connected nor Error came.
-    /// </summary>
+    // Reports every connect: SuperSocket 0.9.0 drops one that completes at once.
     internal class ConnectingTcpSession : AsyncTcpSession
     {
         public override void Connect(EndPoint remoteEndPoint)

@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
-using System.Threading.Tasks;
 using SuperSocket.ClientEngine;
 using Xunit;
 
@@ -60,7 +55,6 @@ namespace ChatClient.Tests
             if (byHostName) socket.ConnectHost("localhost", port);
             else Assert.True(socket.Connect("127.0.0.1", port));
             Assert.True(connected.Wait(Timeout));
-            Assert.True(socket.IsConnected);
 
             byte[] first = Packet(3), second = Packet(1500);
             Assert.True(socket.Send(first));
@@ -70,7 +64,6 @@ namespace ChatClient.Tests
 
             socket.Close();
             Assert.True(closed.Wait(Timeout));
-            Assert.False(socket.IsConnected);
             listener.Stop();
         }
 

@@ -1,6 +1,5 @@
-// A stand-in for the chat server, not the real one: it listens on 127.0.0.1 at the port given,
-// reads each client's stream as packets (4-byte little-endian total length, header included,
-// then the rest) and writes each whole packet to every connected client, the sender included.
+// A stand-in for the chat server, not the real one: on 127.0.0.1 at the port given, it writes
+// each packet that a client sends to every connected client, the sender included.
 using System.Net;
 using System.Net.Sockets;
 
