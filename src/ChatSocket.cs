@@ -96,6 +96,7 @@ namespace ChatClient
 
         public void OnClosed(object sender, EventArgs e)
         {
+            bufferpos = 0; // the next connection starts a new stream
             if (Closed != null) Closed(sender, e);
         }
 
@@ -108,10 +109,10 @@ namespace ChatClient
         {
             try
             {
-                // A chunk that would overflow the buffer is dropped silently; buffered bytes stay.
-                if (bufferpos + e.Length > currentBufferSize)
+                // The buffer grows to take a chunk that would overflow it beside buffered bytes.
+                if (bufferpos + e.Length > receivedBuffer.Length)
                 {
-                    return;
+                    Array.Resize(ref receivedBuffer, bufferpos + e.Length);
                 }
 
                 Buffer.BlockCopy(e.Data, e.Offset, receivedBuffer, bufferpos, e.Length);
@@ -137,7 +138,8 @@ namespace ChatClient
                     Buffer.BlockCopy(receivedBuffer, tmSize, buf, 0, buf.Length);
                     tmSize += msgSize; //累加已读取的块大小
 
-                    if (ReceiveDataComplete != null) ReceiveDataComplete(buf);
+                    try { if (ReceiveDataComplete != null) ReceiveDataComplete(buf); }
+                    catch (Exception ex) { OnError(sender, new ErrorEventArgs(ex)); }
                 }
                 // Example: 100 buffered, two 40-byte packets read, leaves 20, moved to the start
                 // below.

@@ -83,10 +83,13 @@ namespace ChatClient.Tests
         }
 
         [Fact]
-        public void SplitAndBatchedPacketsComeOutWholeOnce()
+        public void SplitAndBatchedPacketsComeOutWholeOnceThoughTheHandlerThrows()
         {
             var socket = new ChatSocket();
-            var got = Collect(socket);
+            var got = new List<byte[]>();
+            int errors = 0;
+            socket.Error += (s, e) => errors++;
+            socket.ReceiveDataComplete = d => { got.Add(d); throw new InvalidOperationException(); };
             byte[] a = Packet(10), b = Packet(20), c = Packet(0);
             var stream = a.Concat(b).Concat(c).ToArray();
 
@@ -95,10 +98,11 @@ namespace ChatClient.Tests
             Feed(socket, stream, 25, 15);                 // inside b's body
             Feed(socket, stream, 40, stream.Length - 40); // rest of b, all of c
             Assert.Equal(new[] { a, b, c }, got.ToArray());
+            Assert.Equal(3, errors);
         }
 
         [Fact]
-        public void NonPositiveLengthDropsBufferedBytes()
+        public void NonPositiveLengthOrCloseDropsBufferedBytes()
         {
             var socket = new ChatSocket();
             var got = Collect(socket);
@@ -108,20 +112,23 @@ namespace ChatClient.Tests
             Feed(socket, chunk, 0, chunk.Length);
             Assert.Empty(got);
             Feed(socket, good, 0, good.Length);
-            Assert.Equal(new[] { good }, got.ToArray());
+            Feed(socket, good, 0, 6);
+            socket.OnClosed(null, EventArgs.Empty);
+            Feed(socket, good, 0, good.Length);
+            Assert.Equal(new[] { good, good }, got.ToArray());
         }
 
         [Fact]
-        public void OverflowingChunkIsDroppedAndBufferedBytesStay()
+        public void ChunkThatOverflowsWithBufferedBytesIsKept()
         {
             var socket = new ChatSocket();
             var got = Collect(socket);
-            var packet = Packet(12);
+            byte[] big = Packet(80 * 1024 - 8), small = Packet(12);
+            var stream = big.Concat(small).ToArray();
 
-            Feed(socket, packet, 0, 10);
-            Feed(socket, new byte[80 * 1024], 0, 80 * 1024);
-            Feed(socket, packet, 10, packet.Length - 10);
-            Assert.Equal(new[] { packet }, got.ToArray());
+            Feed(socket, stream, 0, big.Length - 10);
+            Feed(socket, stream, big.Length - 10, 10 + small.Length);
+            Assert.Equal(new[] { big, small }, got.ToArray());
         }
     }
 }
