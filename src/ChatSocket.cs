@@ -41,8 +41,7 @@ namespace ChatClient
         public bool Connect(string ip, int port)
         {
             // Resolves synchronously; only the first returned address is used.
-            var resolveResult = Dns.BeginGetHostAddresses(ip, null, null);
-            var hostAddress = Dns.EndGetHostAddresses(resolveResult);
+            var hostAddress = Dns.EndGetHostAddresses(Dns.BeginGetHostAddresses(ip, null, null));
             // Returns false without creating a session when the name resolves to no address.
             if(hostAddress.Length == 0) 
                 return false;
