@@ -41,11 +41,11 @@ namespace ChatClient
         public bool Connect(string ip, int port)
         {
             // Resolves synchronously; only the first returned address is used.
-            var hostAddress = Dns.EndGetHostAddresses(Dns.BeginGetHostAddresses(ip, null, null));
+            var hostAddresses = Dns.EndGetHostAddresses(Dns.BeginGetHostAddresses(ip, null, null));
             // Returns false without creating a session when the name resolves to no address.
-            if(hostAddress.Length == 0) 
+            if(hostAddresses.Length == 0) 
                 return false;
-            var endpoint = new IPEndPoint(hostAddress[0], port);
+            var endpoint = new IPEndPoint(hostAddresses[0], port);
             this.session = new ConnectingTcpSession();
             session.Connected += OnConnected;
             session.Closed += OnClosed;
